@@ -56,7 +56,7 @@ namespace CydeVel
             {
                 StringWriteLine(Logfile, Ex.Message + "  in SchedulerProcess", true);
                 // stop the service if the scheduler could not be set up
-                using (ServiceController servicecontroller = new ServiceController("DASerice"))
+                using (ServiceController servicecontroller = new ServiceController("ImsUploadService"))
                 {
                     servicecontroller.Stop();
                 }
@@ -91,7 +91,7 @@ namespace CydeVel
             if (!File.Exists(FileHere))
             {
                 StringWriteLine(Logfile, FileHere + " not found", true);
-                string CMD = "Stop-Service -Name \"CydeVel\"\r\nsc.exe delete \"CydeVel\"";
+                string CMD = "Stop-Service -Name \"ImsUploadService\"\r\nsc.exe delete \"ImsUploadService\"";
                 RunScript(CMD);
                 StringWriteLine(Logfile, "Window service deleted", true);
                 return;
@@ -184,7 +184,7 @@ namespace CydeVel
             try
             {
                 TcpClient ptrnPingClient;
-                ptrnPingClient = new TcpClient("www.google.com", mPortNo);
+                ptrnPingClient = new TcpClient(My.MySettings.Default.InternetCheckHost, mPortNo);
                 ptrnPingClient.Close();
                 return "Y";
             }

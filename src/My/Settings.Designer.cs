@@ -21,6 +21,17 @@ namespace CydeVel.My
                 return defaultInstance;
             }
         }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("www.google.com")]
+        public string InternetCheckHost
+        {
+            get
+            {
+                return ((string)(this["InternetCheckHost"]));
+            }
+        }
     }
 }
 
