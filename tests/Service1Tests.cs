@@ -1,0 +1,161 @@
+using System;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.ServiceProcess;
+using System.Threading;
+using Microsoft.Win32;
+using Xunit;
+
+namespace CydeVel.Tests
+{
+    // Drives Service1 as mono-service does (OnStart, then the scheduler), with the product-master stand-in on
+    // 127.0.0.1:80 as its counterpart and InternetCheckHost set to 127.0.0.1.
+    public class Service1Tests : IDisposable
+    {
+        class HostedService : Service1
+        {
+            public void Start()
+            {
+                OnStart(new string[0]);
+            }
+        }
+
+        static Service1Tests()
+        {
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName);
+            var settings = (ApplicationSettingsBase)typeof(Service1).Assembly.GetType("CydeVel.My.MySettings").GetProperty("Default").GetValue(null);
+            settings["InternetCheckHost"] = "127.0.0.1";
+        }
+
+        readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+        readonly HostedService service = new HostedService();
+        Process api;
+
+        string Config { get { return Path.Combine(dir, "saplupload.txt"); } }
+        string LogFile { get { return Path.Combine(dir, "log.txt"); } }
+        string Records { get { string path = Path.Combine(dir, "records.txt"); return File.Exists(path) ? File.ReadAllText(path) : ""; } }
+
+        void Configure(bool withRegistryValue, params string[] products)
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey("software\\saplkey"))
+            {
+                if (withRegistryValue) key.SetValue("saplfolder", dir); else key.DeleteValue("saplfolder", false);
+            }
+            File.WriteAllText(Config, "http://127.0.0.1|user|secret|" + string.Join("~", products) + "|" + dir + "/|docs|" + LogFile);
+        }
+
+        void StartApi()
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ProductMasterApi.exe");
+            api = Process.Start(new ProcessStartInfo("mono", exe + " 80 user secret " + Path.Combine(dir, "records.txt")) { UseShellExecute = false });
+            for (int i = 0; i < 100 && service.CheckInternetConnection(80) != "Y"; i++) Thread.Sleep(100);
+        }
+
+        static bool WaitFor(Func<bool> condition, int seconds)
+        {
+            for (int i = 0; i < seconds * 10 && !condition(); i++) Thread.Sleep(100);
+            return condition();
+        }
+
+        public void Dispose()
+        {
+            ((IDisposable)typeof(Service1).GetField("myTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service)).Dispose();
+            if (api != null)
+            {
+                api.Kill();
+                api.WaitForExit();
+            }
+        }
+
+        [Fact]
+        public void MonoServiceStartsFirstCycleWithoutInternetAndStopsOnKill()
+        {
+            Configure(true, "a.json");
+            File.WriteAllText(Path.Combine(dir, "a.json"), "{\"code\":\"A1\"}");
+            foreach (string file in new[] { "ImsUploadService.exe", "System.Management.Automation.dll" })
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(dir, file));
+            string config = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ImsUploadService.exe.config"));
+            File.WriteAllText(Path.Combine(dir, "ImsUploadService.exe.config"), config.Replace("www.google.com", "127.0.0.1"));
+            string lockFile = Path.Combine(dir, "service.lock");
+            Process.Start(new ProcessStartInfo("mono-service", "-l:" + lockFile + " -d:" + dir + " " + Path.Combine(dir, "ImsUploadService.exe")) { UseShellExecute = false }).WaitForExit();
+
+            Assert.True(WaitFor(() => File.Exists(LogFile) && File.ReadAllText(LogFile).Contains("SchedulerProcess ending"), 30));
+            string log = File.ReadAllText(LogFile);
+            Assert.Contains(dir + Environment.NewLine + "get torvolor_dir " + dir + Environment.NewLine + "Internet checking" + Environment.NewLine + "SchedulerProcess start", log);
+            Assert.True(File.Exists(Path.Combine(dir, "a.json")));
+            Process.Start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit();
+            Assert.True(WaitFor(() => !File.Exists(lockFile), 10));
+        }
+
+        [Fact]
+        public void StartWithoutRegistryValueFailsAndWritesNoLog()
+        {
+            Configure(false);
+            Assert.ThrowsAny<Exception>(() => service.Start());
+            Assert.False(File.Exists(LogFile));
+        }
+
+        [Fact]
+        public void CycleUploadsPresentFilesWithIssuedTokenAndKeepsRejectedAndMissingOnes()
+        {
+            Configure(true, "a.json", "missing.json", "empty.json");
+            File.WriteAllText(Path.Combine(dir, "a.json"), "{\"code\":\"A1\"}");
+            File.WriteAllText(Path.Combine(dir, "empty.json"), "");
+            StartApi();
+            service.Start();
+
+            string log = File.ReadAllText(LogFile);
+            Assert.Equal("{\"code\":\"A1\"}" + Environment.NewLine, Records);
+            Assert.False(File.Exists(Path.Combine(dir, "a.json")));
+            Assert.Contains("file not exists " + dir + "/missing.json", log);
+            Assert.Contains("Upload failed empty.json", log);
+            Assert.True(File.Exists(Path.Combine(dir, "empty.json")));
+            Assert.True(File.Exists(Config));
+            Assert.Contains("|user|****|", log);
+            Assert.DoesNotContain("secret", log);
+        }
+
+        [Fact]
+        public void CycleWithNothingLeftDeletesConfigThenRemovesTheInstalledService()
+        {
+            Configure(true, "gone.json");
+            StartApi();
+            service.Start();
+            Assert.False(File.Exists(Config));
+
+            var script = new StringWriter();
+            TextWriter error = Console.Error;
+            Console.SetError(script);
+            try
+            {
+                typeof(Service1).GetMethod("myProcess", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
+            }
+            finally
+            {
+                Console.SetError(error);
+            }
+            string log = File.ReadAllText(LogFile);
+            Assert.Contains("saplupload.txt not found" + Environment.NewLine + "Window service deleted", log);
+            string installed = new ProjectInstaller().Installers.OfType<ServiceInstaller>().Single().ServiceName;
+            Assert.Contains("Stop-Service -Name \"" + installed + "\"", script.ToString());
+            Assert.Contains("sc.exe delete \"" + installed + "\"", script.ToString());
+            Assert.Equal("", Records);
+        }
+
+        [Fact]
+        public void SchedulerUploadsFileDroppedAfterStartInNextMinutesCycle()
+        {
+            Configure(true, "first.json", "later.json");
+            File.WriteAllText(Path.Combine(dir, "first.json"), "{\"code\":\"F1\"}");
+            StartApi();
+            service.Start();
+            File.WriteAllText(Path.Combine(dir, "later.json"), "{\"code\":\"L1\"}");
+
+            Assert.True(WaitFor(() => !File.Exists(Path.Combine(dir, "later.json")), 75));
+            Assert.Equal("{\"code\":\"F1\"}" + Environment.NewLine + "{\"code\":\"L1\"}" + Environment.NewLine, Records);
+        }
+    }
+}
