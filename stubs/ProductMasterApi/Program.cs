@@ -61,11 +61,18 @@ namespace ProductMasterApi
                         status = 200;
                     }
                 }
-                context.Response.StatusCode = status;
-                byte[] bytes = Encoding.UTF8.GetBytes(answer);
-                context.Response.ContentType = "application/json";
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
+                try
+                {
+                    context.Response.StatusCode = status;
+                    byte[] bytes = Encoding.UTF8.GetBytes(answer);
+                    context.Response.ContentType = "application/json";
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+                catch (ObjectDisposedException)
+                {
+                    // HttpListener has already answered this request itself (411 for a POST without a length)
+                }
             }
         }
     }
