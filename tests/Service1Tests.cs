@@ -68,6 +68,7 @@ namespace CydeVel.Tests
                 api.Kill();
                 api.WaitForExit();
             }
+            Directory.Delete(dir, true);
         }
 
         [Fact]
