@@ -51,7 +51,7 @@ namespace CydeVel.Tests
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ProductMasterApi.exe");
             api = Process.Start(new ProcessStartInfo("mono", exe + " 80 user secret " + Path.Combine(dir, "records.txt")) { UseShellExecute = false });
-            for (int i = 0; i < 100 && service.CheckInternetConnection(80) != "Y"; i++) Thread.Sleep(100);
+            WaitFor(() => service.CheckInternetConnection(80) == "Y", 10);
         }
 
         static bool WaitFor(Func<bool> condition, int seconds)

@@ -23,7 +23,7 @@ namespace ProductMasterApi
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();
-                string body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                string body = new StreamReader(context.Request.InputStream).ReadToEnd().Trim();
                 string path = context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath;
                 string auth = context.Request.Headers["Authorization"] ?? "";
                 int status = 404;
@@ -50,14 +50,14 @@ namespace ProductMasterApi
                     {
                         status = 401;
                     }
-                    else if (body.Trim().Length == 0)
+                    else if (body.Length == 0)
                     {
                         status = 400;
                     }
                     else
                     {
-                        File.AppendAllText(args[3], body.Trim() + Environment.NewLine);
-                        Console.WriteLine(body.Trim());
+                        File.AppendAllText(args[3], body + Environment.NewLine);
+                        Console.WriteLine(body);
                         status = 200;
                     }
                 }
