@@ -30,9 +30,9 @@ namespace CydeVel
             }
             string FileHere = torvolor_dir + "\\saplupload.txt";
             StringWriteLine(Logfile, FileHere, true);
-            string FileLines = File.ReadAllText(FileHere).Trim();
+            string FileLines = File.Exists(FileHere) ? File.ReadAllText(FileHere).Trim() : "";
             string[] FileLinesArr = FileLines.Split('|');
-            Logfile = FileLinesArr[6];
+            if (FileLinesArr.Length > 6) Logfile = FileLinesArr[6];
             StringWriteLine(Logfile, torvolor_dir, true);
             myProcess();
             SchedulerProcess();
@@ -112,6 +112,11 @@ namespace CydeVel
             if (logFields.Length > 2) logFields[2] = "****";
             StringWriteLine(Logfile, string.Join("|", logFields), true);
             FileLinesArr = FileLines.Split('|');
+            if (FileLinesArr.Length < 6)
+            {
+                StringWriteLine(Logfile, FileHere + " has fewer than six fields", true);
+                return;
+            }
             //=====================================================
             serverURL = FileLinesArr[0].Trim();
             UserName = FileLinesArr[1].Trim();

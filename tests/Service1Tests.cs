@@ -38,11 +38,11 @@ namespace CydeVel.Tests
         string LogFile { get { return Path.Combine(dir, "log.txt"); } }
         string Records { get { string path = Path.Combine(dir, "records.txt"); return File.Exists(path) ? File.ReadAllText(path) : ""; } }
 
-        void Configure(bool withRegistryValue, params string[] products)
+        void Configure(params string[] products)
         {
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey("software\\saplkey"))
             {
-                if (withRegistryValue) key.SetValue("saplfolder", dir); else key.DeleteValue("saplfolder", false);
+                key.SetValue("saplfolder", dir);
             }
             File.WriteAllText(Config, "http://127.0.0.1|user|secret|" + string.Join("~", products) + "|" + dir + "/|docs|" + LogFile);
         }
@@ -60,6 +60,23 @@ namespace CydeVel.Tests
             return condition();
         }
 
+        // what the PowerShell stand-in was handed while the action ran
+        static string ScriptOf(Action action)
+        {
+            var script = new StringWriter();
+            TextWriter error = Console.Error;
+            Console.SetError(script);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetError(error);
+            }
+            return script.ToString();
+        }
+
         public void Dispose()
         {
             ((IDisposable)typeof(Service1).GetField("myTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service)).Dispose();
@@ -74,7 +91,7 @@ namespace CydeVel.Tests
         [Fact]
         public void MonoServiceStartsFirstCycleWithoutInternetAndStopsOnKill()
         {
-            Configure(true, "a.json");
+            Configure("a.json");
             File.WriteAllText(Path.Combine(dir, "a.json"), "{\"code\":\"A1\"}");
             foreach (string file in new[] { "ImsUploadService.exe", "System.Management.Automation.dll" })
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(dir, file));
@@ -92,17 +109,22 @@ namespace CydeVel.Tests
         }
 
         [Fact]
-        public void StartWithoutRegistryValueFailsAndWritesNoLog()
+        public void StartWithoutConfigHandsOverSelfRemovalAndWithTooFewFieldsUploadsNothing()
         {
-            Configure(false);
-            Assert.ThrowsAny<Exception>(() => service.Start());
-            Assert.False(File.Exists(LogFile));
+            Configure("a.json");
+            File.Delete(Config);
+            Assert.Contains("sc.exe delete \"ImsUploadService\"", ScriptOf(service.Start));
+
+            File.WriteAllText(Config, "http://127.0.0.1|user|secret");
+            StartApi();
+            service.Start();
+            Assert.True(File.Exists(Config));
         }
 
         [Fact]
         public void CycleUploadsPresentFilesWithIssuedTokenAndKeepsRejectedAndMissingOnes()
         {
-            Configure(true, "a.json", "missing.json", "empty.json");
+            Configure("a.json", "missing.json", "empty.json");
             File.WriteAllText(Path.Combine(dir, "a.json"), "{\"code\":\"A1\"}");
             File.WriteAllText(Path.Combine(dir, "empty.json"), "");
             StartApi();
@@ -122,34 +144,24 @@ namespace CydeVel.Tests
         [Fact]
         public void CycleWithNothingLeftDeletesConfigThenRemovesTheInstalledService()
         {
-            Configure(true, "gone.json");
+            Configure("gone.json");
             StartApi();
             service.Start();
             Assert.False(File.Exists(Config));
 
-            var script = new StringWriter();
-            TextWriter error = Console.Error;
-            Console.SetError(script);
-            try
-            {
-                typeof(Service1).GetMethod("myProcess", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
-            }
-            finally
-            {
-                Console.SetError(error);
-            }
+            string script = ScriptOf(() => typeof(Service1).GetMethod("myProcess", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null));
             string log = File.ReadAllText(LogFile);
             Assert.Contains("saplupload.txt not found" + Environment.NewLine + "Window service deleted", log);
             string installed = new ProjectInstaller().Installers.OfType<ServiceInstaller>().Single().ServiceName;
-            Assert.Contains("Stop-Service -Name \"" + installed + "\"", script.ToString());
-            Assert.Contains("sc.exe delete \"" + installed + "\"", script.ToString());
+            Assert.Contains("Stop-Service -Name \"" + installed + "\"", script);
+            Assert.Contains("sc.exe delete \"" + installed + "\"", script);
             Assert.Equal("", Records);
         }
 
         [Fact]
         public void SchedulerUploadsFileDroppedAfterStartInNextMinutesCycle()
         {
-            Configure(true, "first.json", "later.json");
+            Configure("first.json", "later.json");
             File.WriteAllText(Path.Combine(dir, "first.json"), "{\"code\":\"F1\"}");
             StartApi();
             service.Start();
