@@ -47,10 +47,10 @@ namespace CydeVel.Tests
             File.WriteAllText(Config, "http://127.0.0.1|user|secret|" + string.Join("~", products) + "|" + dir + "/|docs|" + LogFile);
         }
 
-        void StartApi()
+        void StartApi(string password = "secret")
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ProductMasterApi.exe");
-            api = Process.Start(new ProcessStartInfo("mono", exe + " 80 user secret " + Path.Combine(dir, "records.txt")) { UseShellExecute = false });
+            api = Process.Start(new ProcessStartInfo("mono", exe + " 80 user " + password + " " + Path.Combine(dir, "records.txt")) { UseShellExecute = false });
             WaitFor(() => service.CheckInternetConnection(80) == "Y", 10);
         }
 
@@ -139,6 +139,22 @@ namespace CydeVel.Tests
             Assert.True(File.Exists(Config));
             Assert.Contains("|user|****|", log);
             Assert.DoesNotContain("secret", log);
+        }
+
+        [Fact]
+        public void CycleWithRejectedLoginKeepsFilesAndStartGoesOnToTheScheduler()
+        {
+            Configure("a.json");
+            File.WriteAllText(Path.Combine(dir, "a.json"), "{\"code\":\"A1\"}");
+            StartApi("other");
+            service.Start();
+
+            string log = File.ReadAllText(LogFile);
+            Assert.Contains("http://127.0.0.1/token", log);
+            Assert.Contains("Upload failed a.json", log);
+            Assert.Contains("SchedulerProcess ending", log);
+            Assert.True(File.Exists(Path.Combine(dir, "a.json")));
+            Assert.True(File.Exists(Config));
         }
 
         [Fact]
