@@ -66,7 +66,16 @@ namespace CydeVel
 
         private void myTimer_Elapsed(object obj, EventArgs e)
         {
-            myProcess();
+            // a tick that comes while the last cycle still runs is skipped
+            if (!System.Threading.Monitor.TryEnter(myTimer)) return;
+            try
+            {
+                myProcess();
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(myTimer);
+            }
         }
         #endregion
 

@@ -3,9 +3,13 @@ using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceProcess;
+using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Xunit;
 
@@ -185,6 +189,30 @@ namespace CydeVel.Tests
 
             Assert.True(WaitFor(() => !File.Exists(Path.Combine(dir, "later.json")), 75));
             Assert.Equal("{\"code\":\"F1\"}" + Environment.NewLine + "{\"code\":\"L1\"}" + Environment.NewLine, Records);
+        }
+
+        [Fact]
+        public async Task TickWhileACycleStillRunsIsSkipped()
+        {
+            Configure("a.json");
+            File.WriteAllText(Path.Combine(dir, "a.json"), "{\"code\":\"A1\"}");
+            service.Start(); // nothing on port 80 yet: the first cycle ends at the internet check
+            var silent = new TcpListener(IPAddress.Loopback, 80); // takes connections, never answers
+            silent.Start();
+            MethodInfo tick = typeof(Service1).GetMethod("myTimer_Elapsed", BindingFlags.NonPublic | BindingFlags.Instance);
+            Task first = Task.Run(() => tick.Invoke(service, new object[] { null, EventArgs.Empty }));
+            try
+            {
+                Assert.True(WaitFor(() => File.ReadAllText(LogFile).Contains("file uploading"), 10));
+                Task second = Task.Run(() => tick.Invoke(service, new object[] { null, EventArgs.Empty }));
+                Assert.Same(second, await Task.WhenAny(second, Task.Delay(5000)));
+            }
+            finally
+            {
+                silent.Stop();
+            }
+            await first;
+            Assert.Single(Regex.Matches(File.ReadAllText(LogFile), "file uploading").Cast<Match>());
         }
     }
 }
