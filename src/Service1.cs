@@ -253,7 +253,10 @@ namespace CydeVel
             string C_strreturn = "";
             try
             {
-                C_strreturn = Convert.ToString(Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryFolder, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree).GetValue(RegKeyName));
+                using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryFolder, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree))
+                {
+                    C_strreturn = Convert.ToString(key.GetValue(RegKeyName));
+                }
             }
             catch (Exception ex)
             {
