@@ -1,7 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
 using System.IO;
-using System.Linq;
 using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using System.Net;
@@ -89,7 +88,6 @@ namespace CydeVel
             string ProductList;
             string[] ProductListArr;
             string DocList;
-            char delimiter;
             string torvolor_dir = GetRegistryValues("software\\saplkey", "saplfolder");
             if (torvolor_dir.Trim().Length == 0)
             {
@@ -131,14 +129,12 @@ namespace CydeVel
             UserName = FileLinesArr[1].Trim();
             Password = FileLinesArr[2].Trim();
             ProductList = FileLinesArr[3].Trim();
-            delimiter = '~';
-            ProductListArr = ProductList.Split(delimiter);
+            ProductListArr = ProductList.Split('~');
             SourceDir = FileLinesArr[4].Trim();
             DocList = FileLinesArr[5].Trim();
             //=====================================================
             bool isCompleted = true;
-            int upCount = 0;
-            for (upCount = 0; upCount <= ProductListArr.Count() - 1; upCount++)
+            for (int upCount = 0; upCount < ProductListArr.Length; upCount++)
             {
                 string productPath = SourceDir + ProductListArr[upCount].Trim();
                 if (!File.Exists(productPath))
@@ -192,7 +188,7 @@ namespace CydeVel
                     }
                 }
             }
-            StringWriteLine(Logfile, ProductListArr.Count().ToString() + "  " + isCompleted.ToString(), true);
+            StringWriteLine(Logfile, ProductListArr.Length.ToString() + "  " + isCompleted.ToString(), true);
             if (isCompleted)
             {
                 File.Delete(FileHere);
@@ -205,8 +201,7 @@ namespace CydeVel
         {
             try
             {
-                TcpClient ptrnPingClient;
-                ptrnPingClient = new TcpClient(My.MySettings.Default.InternetCheckHost, mPortNo);
+                TcpClient ptrnPingClient = new TcpClient(My.MySettings.Default.InternetCheckHost, mPortNo);
                 ptrnPingClient.Close();
                 return "Y";
             }
@@ -227,7 +222,7 @@ namespace CydeVel
             {
                 FileStream fsOut;
                 FileMode fsOpenMode = FileMode.Create;
-                if (AddLast & File.Exists(TxtFile))
+                if (AddLast && File.Exists(TxtFile))
                 {
                     fsOpenMode = FileMode.Append;
                     fsOut = new FileStream(TxtFile, fsOpenMode, FileAccess.Write);
