@@ -201,8 +201,8 @@ namespace CydeVel
         {
             try
             {
-                TcpClient ptrnPingClient = new TcpClient(My.MySettings.Default.InternetCheckHost, mPortNo);
-                ptrnPingClient.Close();
+                TcpClient pingClient = new TcpClient(My.MySettings.Default.InternetCheckHost, mPortNo);
+                pingClient.Close();
                 return "Y";
             }
             catch (Exception)
@@ -245,12 +245,12 @@ namespace CydeVel
 
         private string GetRegistryValues(string RegistryFolder, string RegKeyName)
         {
-            string C_strreturn = "";
+            string registryValue = "";
             try
             {
                 using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryFolder, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree))
                 {
-                    C_strreturn = Convert.ToString(key.GetValue(RegKeyName));
+                    registryValue = Convert.ToString(key.GetValue(RegKeyName));
                 }
             }
             catch (Exception ex)
@@ -258,7 +258,7 @@ namespace CydeVel
                 StringWriteLine(Logfile, ex.Message + " GetRegistryValues ", true);
             }
             Microsoft.Win32.Registry.LocalMachine.Close();
-            return C_strreturn;
+            return registryValue;
         }
 
         private string RunScript(string scriptText)
