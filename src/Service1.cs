@@ -148,18 +148,18 @@ namespace CydeVel
                     StringWriteLine(Logfile, "file uploading " + productPath, true);
                 }
                 string responsetoken = "";
+                string tokenUri = serverURL + "/token";
                 try
                 {
                     using (WebClient client = new WebClient()) // create http request object
                     {
                         client.Headers.Add(HttpRequestHeader.ContentType, "application/x-www-form-urlencoded");
-                        string tokenUri = serverURL + "/token";
                         responsetoken = client.UploadString(tokenUri, "username=" + Uri.EscapeDataString(UserName) + "&password=" + Uri.EscapeDataString(Password) + "&grant_type=password"); // get the token from the server
                     }
                 }
                 catch (Exception ex)
                 {
-                    StringWriteLine(Logfile, serverURL + "/token" + "\r\n\r\n" + ex.Message + "\r\n\r\n" + "Upload failed " + ProductListArr[upCount], true);
+                    StringWriteLine(Logfile, tokenUri + "\r\n\r\n" + ex.Message + "\r\n\r\n" + "Upload failed " + ProductListArr[upCount], true);
                     continue;
                 }
                 string path = "api/productmaster";
